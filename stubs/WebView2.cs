@@ -1,6 +1,6 @@
 // Stand-in for the WebView2 runtime, which only Windows has: the members that src/LiveInterativa.cs calls, no more.
 // It renders nothing and runs no script; a page is fetched with a plain HTTP GET and its address and title are shown
-// as text.
+// as text. PostWebMessageFromPage and RequestNewWindow do what a page's script would ask of the runtime.
 using System;
 using System.Drawing;
 using System.Net.Http;
@@ -62,6 +62,10 @@ namespace Microsoft.Web.WebView2.Core
         }
         // No script runs here.
         public Task<string> ExecuteScriptAsync(string javaScript) { return Task.FromResult("null"); }
+        // What the loaded page's window.chrome.webview.postMessage(string) raises.
+        public void PostWebMessageFromPage(string message) { WebMessageReceived?.Invoke(this, new CoreWebView2WebMessageReceivedEventArgs(Source, message)); }
+        // What the loaded page's window.open(uri) raises.
+        public void RequestNewWindow(string uri) { NewWindowRequested?.Invoke(this, new CoreWebView2NewWindowRequestedEventArgs { Uri = uri }); }
     }
 }
 

@@ -12,29 +12,36 @@ unsigned int RegisterWindowMessageW(const uint16_t *name)
     return 0xC000 + hash % 0x4000;
 }
 
-/* Only HWND_BROADCAST is posted to: every top-level window on the display gets the message, addressed to its first
-   child, which is the handle of a Form. */
+/* Sends the posted message to window and to every window below it, each addressed to itself, so that every Form gets
+   it once at its handle, whether the Form's X window is a child of the root or of a window manager's frame. */
+static void post(Display *display, Window window, XEvent *event)
+{
+    Window root, parent, *children = NULL;
+    unsigned int count = 0;
+    event->xclient.window = window; event->xclient.data.l[0] = window;
+    XSendEvent(display, window, False, NoEventMask, event);
+    if (!XQueryTree(display, window, &root, &parent, &children, &count)) return;
+    for (unsigned int i = 0; i < count; i++) post(display, children[i], event);
+    if (children) XFree(children);
+}
+
+/* A window that closes during the walk is no fault of the caller's: Xlib's own handler would end the process. */
+static int ignore(Display *display, XErrorEvent *error) { return 0; }
+
+/* Only HWND_BROADCAST is posted to; nonzero when posted. */
 int PostMessage(void *window, unsigned int message, void *wParam, void *lParam)
 {
     Display *display = (intptr_t)window == 0xffff ? XOpenDisplay(NULL) : NULL;
     if (!display) return 0;
-    Window root, parent, *tops = NULL, *children;
-    unsigned int count = 0, inner;
-    XQueryTree(display, DefaultRootWindow(display), &root, &parent, &tops, &count);
     XEvent event = { 0 };
     event.xclient.type = ClientMessage;
     event.xclient.message_type = XInternAtom(display, "_SWF_PostMessageAtom", False);
     event.xclient.format = 32;
     event.xclient.data.l[1] = message; event.xclient.data.l[2] = (long)wParam; event.xclient.data.l[3] = (long)lParam;
-    for (unsigned int i = 0; i < count; i++)
-        if (XQueryTree(display, tops[i], &root, &parent, &children, &inner) && children) {
-            if (inner) {
-                event.xclient.window = tops[i]; event.xclient.data.l[0] = children[0];
-                XSendEvent(display, tops[i], False, NoEventMask, &event);
-            }
-            XFree(children);
-        }
-    if (tops) XFree(tops);
+    XErrorHandler previous = XSetErrorHandler(ignore);
+    post(display, DefaultRootWindow(display), &event);
+    XSync(display, False);
+    XSetErrorHandler(previous);
     XCloseDisplay(display);
     return 1;
 }

@@ -62,9 +62,11 @@ static class Run
         throw new TimeoutException("open: " + string.Join(", ", Application.OpenForms.Cast<Form>().Select(f => f.Text)));
     }
     internal static int Ended(Task<int> exit) { Assert.True(exit.Wait(20000)); return exit.Result; }
+    internal static int Closed(Form window, Task<int> exit) { On(window, window.Close); return Ended(exit); }
     internal static LiveWindow[] Windows() { return Application.OpenForms.OfType<LiveWindow>().ToArray(); }
-    internal static T On<T>(Control control, Func<T> action) { return (T)control.Invoke(action); }
-    internal static void On(Control control, Action action) { control.Invoke(action); }
+    // On the window's thread; Mono's Invoke wraps what the action throws.
+    internal static T On<T>(Control control, Func<T> action) { try { return (T)control.Invoke(action); } catch (TargetInvocationException error) { throw error.InnerException; } }
+    internal static void On(Control control, Action action) { On(control, () => { action(); return 0; }); }
     // The window that opens for address once its page has loaded.
     internal static LiveWindow Loaded(string address) { return Wait(() => Windows().FirstOrDefault(w => On(w, () => w.Core != null && w.Core.Source == address))); }
 }
