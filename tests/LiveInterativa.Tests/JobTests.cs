@@ -9,11 +9,17 @@ using Xunit;
 public class JobTests
 {
     static Label Status(LiveWindow window) { return window.Controls.OfType<Label>().Single(); }
+    // The main window, launched at /central and loaded.
+    static Task<int> OpenMain(Central central, out LiveWindow main)
+    {
+        var exit = Run.Start(central.Url("/central"));
+        main = Run.Loaded(central.Url("/central"));
+        return exit;
+    }
     // The main window at /central, and an overlay at path that its page opened as a popup.
     static Task<int> Open(Central central, string path, out LiveWindow main, out LiveWindow overlay)
     {
-        var exit = Run.Start(central.Url("/central"));
-        var opener = main = Run.Loaded(central.Url("/central"));
+        var exit = OpenMain(central, out main); var opener = main;
         Run.On(main, () => opener.Core.RequestNewWindow(central.Url(path)));
         overlay = Run.Loaded(central.Url(path));
         return exit;
@@ -56,8 +62,7 @@ public class JobTests
     public void SecondMainLaunchBringsTheMainWindowBack()
     {
         using (var central = new Central()) {
-            var exit = Run.Start(central.Url("/central"));
-            var main = Run.Loaded(central.Url("/central"));
+            var exit = OpenMain(central, out var main);
             Run.On(main, () => main.WindowState = FormWindowState.Minimized);
             Run.Wait(() => Run.On(main, () => main.WindowState == FormWindowState.Minimized));
             Assert.Equal(0, Run.Main(central.Url("/central")));
@@ -98,8 +103,7 @@ public class JobTests
     public void OnlyLocalOverlayAddressesGoToTheBrowser()
     {
         using (var central = new Central()) {
-            var exit = Run.Start(central.Url("/central"));
-            var main = Run.Loaded(central.Url("/central"));
+            var exit = OpenMain(central, out var main);
             Run.On(main, () => main.Core.PostWebMessageFromPage("liveinterativa-open-browser:https://example.com/overlay"));
             Run.On(main, () => main.Core.PostWebMessageFromPage("liveinterativa-open-browser:" + central.Url("/central")));
             // Mono cannot shell-execute a URL: reaching Process.Start shows as Win32Exception.
