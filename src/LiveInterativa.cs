@@ -31,8 +31,7 @@ static class Program
             // writes "Indisponível: <type>" and exits 2.
             if (args.Length == 2 && args[0] == "--check-runtime") 
             { 
-                string runtimeVersion = CoreWebView2Environment.GetAvailableBrowserVersionString(null, null); 
-                File.WriteAllText(args[1], runtimeVersion); 
+                File.WriteAllText(args[1], CoreWebView2Environment.GetAvailableBrowserVersionString(null, null)); 
                 return 0; 
             }
             Uri parsedUrl; 
@@ -60,7 +59,8 @@ static class Program
                     return 0;
                 }
             }
-            var version = CoreWebView2Environment.GetAvailableBrowserVersionString(null, null);
+            // Throws when the runtime is missing, so the message below is shown before any window.
+            CoreWebView2Environment.GetAvailableBrowserVersionString(null, null);
             Application.EnableVisualStyles(); 
             Application.SetCompatibleTextRenderingDefault(false);
             // TrimEnd is needed so GetParent climbs one level above the exe folder. With a
