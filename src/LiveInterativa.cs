@@ -142,7 +142,7 @@ sealed class LiveWindow : Form
         if (message.Msg == Program.ActivateMessage && !overlay)
         {
             if (WindowState == FormWindowState.Minimized) WindowState = FormWindowState.Normal;
-            this.BringToFront(); Activate();
+            BringToFront(); Activate();
             Uri current;
             if (message.WParam.ToInt64() == Program.OpenWidgets && Core != null)
             {
