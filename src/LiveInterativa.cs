@@ -183,7 +183,7 @@ sealed class LiveWindow : Form
                     if (message == "liveinterativa-open-widget-settings" && overlay && Program.IsOverlay(e.Source) && !Regex.IsMatch(new Uri(e.Source).AbsolutePath, "^/(youtube|twitch)/")) { TopMost = false; Program.ShowWidgetSettings(); return; }
                     const string prefix = "liveinterativa-open-browser:";
                     // Only local overlay addresses are handed to the browser.
-                    if (message.StartsWith(prefix, StringComparison.Ordinal)) { var remote = message.Substring(prefix.Length); if (Program.IsOverlay(remote)) Program.OpenExternal(remote); }
+                    if (message.StartsWith(prefix, StringComparison.Ordinal)) { var address = message.Substring(prefix.Length); if (Program.IsOverlay(address)) Program.OpenExternal(address); }
                 }
                 catch (ArgumentException) { }
             };
