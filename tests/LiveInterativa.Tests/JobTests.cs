@@ -37,8 +37,7 @@ public class JobTests
     public void MainWindowShowsTheCentralThenSaysWhenItIsDown()
     {
         var central = new Central(); var page = central.Url("/central");
-        var exit = Run.Start(page);
-        var main = Run.Loaded(page);
+        var exit = OpenMain(central, out var main);
         Assert.Equal("Live Interativa 1.5", main.Text);
         Assert.False(Run.On(main, () => Status(main).Visible));
         central.Dispose();
